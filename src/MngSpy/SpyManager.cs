@@ -171,6 +171,14 @@ namespace MngSpy
 			return null;
 		}
 
+		/// <summary>
+		/// Whether the URL file, and so a manager to select objects, exists.
+		/// </summary>
+		internal static bool Exists
+		{
+			get {return File.Exists(path);}
+		}
+
 		internal static IDisposable GetNotifier(QtpExistenceStateDelegate deleg)
 		{
 			return new QtpExistenceStateNotifer(dir,name,deleg);

@@ -57,7 +57,7 @@ namespace MngSpy.Tests
 				Ui.Find<Button>(spy, "FireEvents").PerformClick();
 				Assert.Equal(2, clicks);
 				Ui.Find<Button>(spy, "RemoveEvents").PerformClick();
-				Assert.Equal(0, recorded.Items.Count);
+				Assert.Empty(recorded.Items);
 			});
 		}
 	}

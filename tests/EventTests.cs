@@ -23,7 +23,7 @@ namespace MngSpy.Tests
 
 				Ui.Find<Button>(viewer, "Start").PerformClick();
 				button.PerformClick();
-				Assert.Equal(1, log.Items.Count);
+				Assert.Single(log.Items);
 				Assert.Equal("Click", log.Items[0].Text);
 				Assert.Equal("System.EventArgs", log.Items[0].SubItems[1].Text);
 
@@ -32,7 +32,7 @@ namespace MngSpy.Tests
 				Ui.Find<Button>(viewer, "SelectAll").PerformClick();
 				Ui.Find<Button>(viewer, "Stop").PerformClick();
 				button.PerformClick();
-				Assert.Equal(1, log.Items.Count);
+				Assert.Single(log.Items);
 
 				log.Items[0].Selected = true;
 				Ui.Find<Button>(viewer, "Fire").PerformClick();
@@ -59,12 +59,12 @@ namespace MngSpy.Tests
 				data.ChangeEventSelection("Click", true);
 				data.StopListening();
 				button.PerformClick();
-				Assert.Equal(1, data.Events.Count);
+				Assert.Single(data.Events);
 				Assert.Equal("Click", ((EventData)data.Events[0]).Name);
 
 				data.FireEvents(data.Events);
 				Assert.Equal(4, clicks);
-				Assert.Equal(1, data.Events.Count);
+				Assert.Single(data.Events);
 			});
 		}
 	}

@@ -27,21 +27,21 @@ namespace ObjectSelectionLib
 	public class StepObjectSelection : IObjectRackClient
 	{
 		private IObjectRack rack;
-		private string title, help;
 
 		public void SetRack(IObjectRack rack)
 		{
 			this.rack = rack;
 		}
 
+		/// <summary>
+		/// The host shows the title and the help on its pointing window; the stand-in has none.
+		/// </summary>
 		public void SetTitle(string title)
 		{
-			this.title = title;
 		}
 
 		public void SetHelp(string help)
 		{
-			this.help = help;
 		}
 
 		public void SimpleGetPointedObject(int hwnd, ref object obj)

@@ -48,18 +48,19 @@ namespace Dorvevia.QTP.Agent
 			if (evInfo == null)
 				return;
 
+			string targetName = "On" + eventName;
 			MethodInfo invoke = evInfo.EventHandlerType.GetMethod("Invoke");
 			ParameterExpression[] parameters = Array.ConvertAll(invoke.GetParameters(),
 				p => Expression.Parameter(p.ParameterType, p.Name));
 			Expression body = Expression.Call(Expression.Constant(this),
 				typeof(EventBridge).GetMethod("InvokeTarget"),
-				Expression.Constant("On" + eventName),
+				Expression.Constant(targetName),
 				Argument(parameters, 0),
 				Argument(parameters, 1));
 			if (invoke.ReturnType != typeof(void))
 				body = Expression.Block(body, Expression.Default(invoke.ReturnType));
 
-			handlerNames["On" + eventName] = handlerName;
+			handlerNames[targetName] = handlerName;
 			m_EventInfos.Add(evInfo);
 			EventHandlers.Add(Expression.Lambda(evInfo.EventHandlerType, body, parameters).Compile());
 		}

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -24,6 +25,27 @@ namespace MngSpy.Tests
 				ListBox objects = Ui.Find<ListBox>(spy, "Objects");
 				Assert.Equal(new object[]{button.ToString(), text.ToString()}, objects.Items.Cast<object>());
 				Assert.Equal(0, objects.SelectedIndex);
+
+				// A control of another UI thread goes into the same window, on the window's own thread.
+				Form other = null;
+				int window = 0;
+				using (ManualResetEventSlim shown = new ManualResetEventSlim())
+				{
+					Thread thread = new Thread(() =>
+					{
+						other = new Form();
+						other.Shown += (s, e) => { window = other.Handle.ToInt32(); shown.Set(); };
+						Application.Run(other);
+					});
+					thread.Start();
+					shown.Wait();
+				}
+				Thread used = null;
+				objects.SelectedIndexChanged += (s, e) => used = Thread.CurrentThread;
+				Assert.Equal(spyWindow, Ui.Pump(() => launcher.AddObject(window)));
+				other.Invoke(new MethodInvoker(other.Close));
+				Assert.Same(Thread.CurrentThread, used);
+				Assert.Equal(3, objects.Items.Count);
 
 				spy.Close();
 				Assert.Null(RemoteSpyLauncher.spy);
@@ -54,10 +76,21 @@ namespace MngSpy.Tests
 				Assert.Equal("EventArgs", recorded.Items[0].SubItems[1].Text);
 
 				recorded.Items[0].Selected = true;
-				Ui.Find<Button>(spy, "FireEvents").PerformClick();
+				Button fire = Ui.Find<Button>(spy, "FireEvents");
+				fire.PerformClick();
 				Assert.Equal(2, clicks);
+
+				// Firing while listening records the click once, and listening goes on until stopped.
+				listen.Checked = true;
+				fire.PerformClick();
+				button.PerformClick();
+				listen.Checked = false;
+				button.PerformClick();
+				Assert.Equal(5, clicks);
+				Assert.Equal(3, recorded.Items.Count);
+
 				Ui.Find<Button>(spy, "RemoveEvents").PerformClick();
-				Assert.Empty(recorded.Items);
+				Assert.Equal(2, recorded.Items.Count);
 			});
 		}
 	}

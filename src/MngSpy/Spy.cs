@@ -196,10 +196,10 @@ namespace MngSpy
 			
 			/*Set PropertyGrid Property - to sort the properties by categories*/
 			v = Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(gr, "PropertySort");
-			// PropertySort value 1 is Categorized, so properties are grouped by category.
+			// PropertySort value 2 is Categorized, so properties are grouped by category.
 			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(gr, "PropertySort", 
 															Enum.ToObject(	v.GetType(), 
-																			1));
+																			2));
 
 			Object ctls = Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(form, "Controls");
 			Dorvevia.QTP.ReflectionHelper.Utils.Invoke1(	ctls,
@@ -315,9 +315,8 @@ namespace MngSpy
 			}
 			catch (Exception)
 			{
-				// After a failure the code still reaches the lines below and opens a spy on a null
-				// object, which builds a form that is never shown.
 				err.SetError(m_NewText, "Invalid expression");
+				return;
 			}
 
 			Spy s = new Spy();

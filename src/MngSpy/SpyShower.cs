@@ -128,7 +128,7 @@ namespace MngSpy
 
 		/// <summary>
 		/// Controls are added on their own UI thread through Invoke; other objects are added on the
-		/// calling thread.
+		/// calling thread. The shared window itself is then used only on the thread that made it.
 		/// </summary>
 		private int AddObjectInternal(object obj)
 		{
@@ -149,12 +149,16 @@ namespace MngSpy
 		/// </summary>
 		private int AddObjectInternalHelper(object obj)
 		{
-			
-			if(spy == null)
+			lock(typeof(RemoteSpyLauncher))
 			{
-				spy = new DotNetSpy.DotNetSpy();
-				spy.Show();
+				if(spy == null)
+				{
+					spy = new DotNetSpy.DotNetSpy();
+					spy.Show();
+				}
 			}
+			if (spy.InvokeRequired)
+				return (int)spy.Invoke(new AddHelperDelegate(AddObjectInternalHelper),new object[]{obj});
 			spy.AddControl(obj);
 			spy.Activate();
 

@@ -150,8 +150,9 @@ namespace Dorvevia.QTP.Helpers
 		}
 
 		/// <summary>
-		/// Replays recorded events on the control's window; only controls are replayed, and
-		/// listening is always stopped afterwards, even when firing throws.
+		/// Replays recorded events on the control's window; only controls are replayed, and the
+		/// bridge that fires is always stopped afterwards, even when firing throws, and listening
+		/// goes on if it was on.
 		/// </summary>
 		internal void FireEvents(System.Collections.ICollection events)
 		{
@@ -175,6 +176,8 @@ namespace Dorvevia.QTP.Helpers
 			finally
 			{
 				DisconnectFromEvents();
+				if (inListeningMode)
+					StartListening();
 			}
 
 		}
@@ -190,10 +193,12 @@ namespace Dorvevia.QTP.Helpers
 		#region Privates
 
 		/// <summary>
-		/// Each connect builds a new bridge, replacing the one from before.
+		/// Each connect builds a new bridge, stopping and replacing the one from before.
 		/// </summary>
 		private void ConnectToEvents(System.Collections.ICollection eventNames)
 		{
+			if (bridge != null)
+				bridge.StopListen();
 			bridge = new ViewerEventBridge();
 			bridge.target = this;
 			bridge.SetConnection(Object, this);

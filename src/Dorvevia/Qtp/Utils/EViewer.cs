@@ -446,8 +446,8 @@ namespace Dorvevia.Qtp.Utils
 			set
 			{
 				_Source = value;
-				// Each assignment appends the source's events to the list without clearing it, so
-				// setting the source twice lists its events twice.
+				// Each assignment lists the new source's events in place of the old ones.
+				Events.Items.Clear();
 				EventInfo[] evts = _Source.GetType().GetEvents();
 				
 				

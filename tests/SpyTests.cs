@@ -10,7 +10,7 @@ namespace MngSpy.Tests
 		{
 			public TextBox Expression { get { return m_NewText; } }
 			public Button SpyOnThis { get { return m_AttachTo; } }
-			public Button ViewEvents { get { return (Button)m_ChkBoxEv; } }
+			public Button ViewEvents { get { return (Button)m_ViewEvents; } }
 			public PropertyGrid Grid { get { return (PropertyGrid)m_grid; } }
 			public Form Viewer { get { return viewer; } }
 			public ErrorProvider Error { get { return err; } }

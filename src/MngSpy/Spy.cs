@@ -18,7 +18,7 @@ namespace MngSpy
 		/// </summary>
 		protected Object m_grid;
 		protected Object ctl;
-		protected Object m_ChkBoxEv;
+		protected Object m_ViewEvents;
 		protected Button m_AttachTo;
 		protected TextBox m_NewText;
 		protected ErrorProvider err;
@@ -56,21 +56,21 @@ namespace MngSpy
 															size);
 
 			//
-			// CheckBoxEvents
+			// ViewEvents
 			//
 			System.Reflection.Assembly asm = form.GetType().Assembly;
-			m_ChkBoxEv = asm.CreateInstance("System.Windows.Forms.Button");
+			m_ViewEvents = asm.CreateInstance("System.Windows.Forms.Button");
 			/*Location*/
 			Object loc = Dorvevia.QTP.ReflectionHelper.Utils.GetCursorPosition();
 			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(loc, 
 															"X", 
 															5);
 			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(loc, "Y", (int)0);
-			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(	m_ChkBoxEv, 
+			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(	m_ViewEvents, 
 															"Location", 
 															loc);
 			/*Size*/
-			size = Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(	m_ChkBoxEv,
+			size = Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(	m_ViewEvents,
 																	"Size");
 			int height = (int)Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(	size, 
 																				"Height") + 7;
@@ -83,19 +83,19 @@ namespace MngSpy
 															"Width",
 															width);
 
-			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(	m_ChkBoxEv,
+			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(	m_ViewEvents,
 															"Size", 
 															size);
 			/*Text*/
-			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(	m_ChkBoxEv,
+			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(	m_ViewEvents,
 															"Text",
 															"View Events");
 			Object ctls = Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(form, "Controls");
 			Dorvevia.QTP.ReflectionHelper.Utils.Invoke1(	ctls, 
 														"Add",
-														m_ChkBoxEv);
+														m_ViewEvents);
 			
-			((Button)m_ChkBoxEv).Click += new EventHandler(Spy_Click);
+			((Button)m_ViewEvents).Click += new EventHandler(ViewEvents_Click);
 			/*Attach To Button*/
 			m_AttachTo = new Button();
 		
@@ -235,7 +235,7 @@ namespace MngSpy
 		/// Only one event viewer is open at a time; it is cleared on closing or when setting the
 		/// source fails, so a later click can open a new one.
 		/// </summary>
-		private void Spy_Click(object sender, EventArgs e)
+		private void ViewEvents_Click(object sender, EventArgs e)
 		{
 			if (viewer == null)
 			{

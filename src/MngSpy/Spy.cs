@@ -65,7 +65,7 @@ namespace MngSpy
 			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(loc, 
 															"X", 
 															5);
-			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(loc, "Y", (int)0);
+			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(loc, "Y", 0);
 			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(	m_ViewEvents, 
 															"Location", 
 															loc);
@@ -182,24 +182,13 @@ namespace MngSpy
 
 			m_grid = gr;
 
-			Object v;
-
-			v = AnchorStyles.None;
-			Object sll = Dorvevia.QTP.ReflectionHelper.Utils.GetEnumValue(	v.GetType(),
-																			"System.Windows.Forms.AnchorStyles",
-																			"Bottom");
-
-			// Anchor value 15 is Top, Left, Bottom and Right together, so the grid grows and
-			// shrinks with the form.
+			// Anchored on all four sides, the grid grows and shrinks with the form.
 			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(gr, "Anchor", 
-															Enum.ToObject(v.GetType(), 15));
+															AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
 			
 			/*Set PropertyGrid Property - to sort the properties by categories*/
-			v = Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(gr, "PropertySort");
-			// PropertySort value 2 is Categorized, so properties are grouped by category.
 			Dorvevia.QTP.ReflectionHelper.Utils.SetProperty(gr, "PropertySort", 
-															Enum.ToObject(	v.GetType(), 
-																			2));
+															PropertySort.Categorized);
 
 			Object ctls = Dorvevia.QTP.ReflectionHelper.Utils.GetProperty(form, "Controls");
 			Dorvevia.QTP.ReflectionHelper.Utils.Invoke1(	ctls,

@@ -57,11 +57,6 @@ namespace Dorvevia.QTP.ReflectionHelper
 			return Cursor.Position;
 		}
 
-		public static object GetEnumValue(Type t, string enumTypeName, string valueName)
-		{
-			return Enum.Parse(t.Assembly.GetType(enumTypeName, true), valueName);
-		}
-
 		public static Control ControlFromHandle(IntPtr handle)
 		{
 			return Control.FromHandle(handle);

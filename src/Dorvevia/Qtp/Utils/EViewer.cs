@@ -72,21 +72,15 @@ namespace Dorvevia.Qtp.Utils
 				if (allDelegates == null) return;
 				if (allDelegates.Length == 0) return;
 
-				if ((Delegate)allDelegates[0] == null) return;
-
-				object obj=null;
-
+				if (allDelegates[0] == null) return;
 
 				// Only the first element of args is passed on, so handlers receive (source,
 				// args[0]); an empty args array throws here.
-				obj = args[0];				
-
-				
-				object [] inputs = { EventSrc, obj};
+				object [] inputs = { EventSrc, args[0]};
 				
 				for (iIdx = 0; iIdx<allDelegates.Length; iIdx++) 
 				{
-					Delegate Dlgt = (Delegate)allDelegates[iIdx];
+					Delegate Dlgt = allDelegates[iIdx];
 		
 					if (Dlgt != null) 
 					{

@@ -141,10 +141,8 @@ namespace MngSpy
 				//returns an instance of the Spy manager interface
 				return (SpyManager)RemotingServices.Connect(typeof(SpyManager),url);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				
-				e.ToString();
 				MessageBox.Show(	StringResource.GetString("NoQTP"),
 									StringResource.GetString("NotDotNetTitle"),
 									MessageBoxButtons.OK, 
@@ -274,9 +272,8 @@ namespace MngSpy
 					SetTopLevelWindow(retVal);
 				return retVal;
 			}
-			catch (TargetInvocationException e)
+			catch (TargetInvocationException)
 			{
-				e.ToString();
 				MessageBox.Show(StringResource.GetString("NetWorkApp"), StringResource.GetString("NotDotNetTitle"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return 0;
 			}
